@@ -291,7 +291,7 @@ namespace PilotGH.UI
                 _agent.OnCanvasApplyStarted += () =>
                 {
                     _chatPanel.ShowToolCall(
-                        id: "canvas-apply",
+                        toolCallId: "canvas-apply",
                         toolName: "update_canvas",
                         status: "executing");
                 };
@@ -310,9 +310,9 @@ namespace PilotGH.UI
                             : "Canvas apply had errors";
 
                     _chatPanel.UpdateToolCall(
-                        id: "canvas-apply",
+                        toolCallId: "canvas-apply",
                         status: status,
-                        detail: message);
+                        summary: message);
 
                     TrackTelemetry(
                         "canvas_apply_result",
@@ -878,13 +878,13 @@ namespace PilotGH.UI
                     requestSource: "auto_fix",
                     includeCurrentRequestId: true);
                 _chatPanel?.ShowToolCall(
-                    id: "preflight-correction",
+                    toolCallId: "preflight-correction",
                     toolName: "validate_canvas",
                     status: "executing");
 
-                // addToHistory is false, so the correction prompt isn't kept as a user turn in the
-                // agent's history.
-                await _agent.SendMessage(correctionMessage, requestSource: "auto_fix", addToHistory: false);
+                // persistToLocalHistory is false, so the correction prompt isn't kept as a user turn
+                // in the agent's history.
+                await _agent.SendMessage(correctionMessage, requestSource: "auto_fix", persistToLocalHistory: false);
                 _chatPanel?.UpdateToolCall("preflight-correction", "completed", "Corrected plan checked");
                 TrackTelemetry(
                     "preflight_correction_completed",
