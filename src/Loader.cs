@@ -199,6 +199,7 @@ namespace PilotGH
       {
         InstallMenu(editor);
         InstallStatusBar(editor);
+        ChatPanelLauncher.Initialize();
         _uiInitialized = true;
         Log("UI initialized OK");
       }

@@ -603,6 +603,9 @@ namespace PilotGH.UI
             _chatPanel?.ToggleTheme();
             _isDarkTheme = !_isDarkTheme;
             SyncSplitterColor();
+            var s = UserSettings.Instance;
+            s.Theme = _isDarkTheme ? "dark" : "light";
+            s.Save();
         }
 
         private static void SyncSplitterColor()

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -104,7 +105,7 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 == null)
             {
                 CoreWebView2 = new CoreWebView2(this);
-                CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null));
+                Later(() => CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null)));
             }
             return Task.CompletedTask;
         }
@@ -113,7 +114,15 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             Source = source;
             Invalidate();
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
+            Later(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs()));
+        }
+
+        /// <summary>Like the real control, completions arrive later through the UI message loop.</summary>
+        static void Later(Action action)
+        {
+            var context = SynchronizationContext.Current;
+            if (context != null) context.Post(_ => action(), null);
+            else action();
         }
 
         /// <summary>Paints where the page came from and the last scripts the host ran.</summary>
