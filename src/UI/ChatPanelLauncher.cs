@@ -211,6 +211,7 @@ namespace PilotGH.UI
             try
             {
                 _api = new PilotApiService();
+                _api.BaseUrl = Environment.GetEnvironmentVariable("PILOT_API_URL");
                 _auth = new AuthService(_api);
                 // The stored token is restored before any handler is wired, so IsAuthenticated is
                 // already correct when the auth state is pushed at the end.

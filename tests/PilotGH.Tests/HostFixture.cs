@@ -20,6 +20,7 @@ namespace PilotGH.Tests
     public class HostFixture : IDisposable
     {
         public HostApp Host { get; private set; }
+        public PilotBackend.BackendServer Backend { get; }
         public List<string> StatusSeen { get; } = new List<string>();
         public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "PilotGH");
 
@@ -27,6 +28,13 @@ namespace PilotGH.Tests
         {
             // The plug-in's types are loaded here first, so the host's LoadFrom finds the same assembly.
             GC.KeepAlive(typeof(Loader));
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Backend = new PilotBackend.BackendServer("http://127.0.0.1:" + port + "/");
+            Backend.Start();
+            Environment.SetEnvironmentVariable("PILOT_API_URL", Backend.Prefix);
             var started = new ManualResetEventSlim();
             var ui = new Thread(() =>
             {
@@ -84,6 +92,35 @@ namespace PilotGH.Tests
             return found;
         }
 
+        /// <summary>The last sign-in state the page was given.</summary>
+        public bool SignedIn() => Scripts().LastOrDefault(s => s.Contains("window.setAuthState("))?.Contains("(\"true\"") == true;
+
+        public void EnsureSignedIn()
+        {
+            if (SignedIn()) return;
+            int from = ScriptCount();
+            Type("{\"type\":\"login\"}");
+            WaitForScript(from, "setAuthState", "\"true\"", 20);
+        }
+
+        /// <summary>Sends a chat message from the page and waits for the reply to finish.</summary>
+        public int Send(string message, int seconds = 20)
+        {
+            int from = ScriptCount();
+            Type(new JObject { ["type"] = "send_message", ["content"] = message }.ToString(Newtonsoft.Json.Formatting.None));
+            WaitForScript(from, "finishMessage", null, seconds);
+            return from;
+        }
+
+        /// <summary>Opens a new document with this file path and waits until the plug-in follows it.</summary>
+        public Grasshopper.Kernel.GH_Document Open(string path)
+        {
+            int from = ScriptCount();
+            Type("open " + path);
+            WaitForScript(from, "setProjectName", "\"" + Path.GetFileName(path) + "\"");
+            return Ui(() => Loader.ActiveDocument);
+        }
+
         public static JObject Settings() => JObject.Parse(File.ReadAllText(Path.Combine(DataDir, "settings.json")));
 
         public static bool WaitFor(Func<bool> condition, int seconds)
@@ -122,7 +159,11 @@ namespace PilotGH.Tests
             lock (lines) return lines.ToList();
         }
 
-        public void Dispose() => Ui(() => Host.Editor.Close());
+        public void Dispose()
+        {
+            Ui(() => Host.Editor.Close());
+            Backend.Dispose();
+        }
     }
 
     [CollectionDefinition("Host")]
