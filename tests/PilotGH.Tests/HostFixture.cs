@@ -11,6 +11,9 @@ using Newtonsoft.Json.Linq;
 using PilotHost;
 using Xunit;
 
+// The host's UI thread also runs the documents' scheduled solutions, so tests do not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PilotGH.Tests
 {
     /// <summary>
