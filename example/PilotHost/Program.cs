@@ -81,7 +81,7 @@ namespace PilotHost
         }
 
         /// <summary>The chat page's browser control: the WebView2 that was given the page itself.</summary>
-        static WebView2 FindChatPage(Control parent)
+        public static WebView2 FindChatPage(Control parent)
         {
             foreach (Control child in parent.Controls)
             {

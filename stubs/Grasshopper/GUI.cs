@@ -74,7 +74,6 @@ namespace Grasshopper.GUI.Canvas
         {
             base.OnPaint(e);
             if (_document == null) return;
-            Viewport.ComputeProjection();
             var g = e.Graphics;
             foreach (var obj in _document.Objects.Where(o => o.Attributes != null))
             {

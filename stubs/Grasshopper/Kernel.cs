@@ -121,12 +121,10 @@ namespace Grasshopper.Kernel
 
     public abstract class GH_DocumentObject : IGH_DocumentObject
     {
-        string _nickName;
-
         protected GH_DocumentObject(string name, string nickName, string category, string subCategory)
         {
             Name = name;
-            _nickName = nickName;
+            NickName = nickName;
             Category = category;
             SubCategory = subCategory;
             ComponentGuid = GH_ComponentServer.GuidOf(GetType());
@@ -135,7 +133,7 @@ namespace Grasshopper.Kernel
         public Guid InstanceGuid { get; internal set; } = Guid.NewGuid();
         public Guid ComponentGuid { get; internal set; }
         public string Name { get; set; }
-        public string NickName { get => _nickName; set => _nickName = value; }
+        public string NickName { get; set; }
         public string Category { get; internal set; }
         public string SubCategory { get; internal set; }
         public IGH_Attributes Attributes { get; protected set; }
@@ -334,13 +332,6 @@ namespace Grasshopper.Kernel
 
         public GH_ComponentParamServer Params { get; }
 
-        public override void CreateAttributes()
-        {
-            base.CreateAttributes();
-            foreach (var p in Params.Input.Concat(Params.Output).OfType<GH_DocumentObject>())
-                if (p.Attributes == null) p.CreateAttributes();
-        }
-
         internal override SizeF LayoutSize()
         {
             int ports = Math.Max(1, Math.Max(Params.Input.Count, Params.Output.Count));
@@ -354,7 +345,6 @@ namespace Grasshopper.Kernel
         internal override void Solve()
         {
             foreach (var output in OutputParams) output.VolatileData.Clear();
-            var inputs = new List<List<object>>();
             bool missing = false;
             foreach (var input in InputParams)
             {
@@ -367,7 +357,6 @@ namespace Grasshopper.Kernel
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {input.NickName} failed to collect data");
                     missing = true;
                 }
-                inputs.Add(input.VolatileData);
             }
             if (missing || RuntimeMessages(GH_RuntimeMessageLevel.Error).Count > 0) return;
 

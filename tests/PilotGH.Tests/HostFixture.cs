@@ -66,15 +66,7 @@ namespace PilotGH.Tests
         public ToolStripItem StatusLabel() =>
             ((StatusStrip)Host.Editor.Controls.Find("StatusStrip", true)[0]).Items.Cast<ToolStripItem>().FirstOrDefault(i => i.Text.StartsWith("Pilot:"));
 
-        public WebView2 Page() => Ui(() => FindPage(Host.Editor));
-
-        static WebView2 FindPage(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-                if ((child as WebView2)?.CoreWebView2?.Html != null) return (WebView2)child;
-                else if (FindPage(child) is WebView2 found) return found;
-            return null;
-        }
+        public WebView2 Page() => Ui(() => HostApp.FindChatPage(Host.Editor));
 
         /// <summary>Scripts the plug-in ran in the chat page since the given count.</summary>
         public List<string> Scripts(int from = 0)
