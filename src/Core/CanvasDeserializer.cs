@@ -1534,8 +1534,9 @@ namespace PilotGH.Core
 
         private IGH_DocumentObject CreateObject(CanvasNode node)
         {
-            // Preferred path: exact component identity from the v2 schema.
-            if (!string.IsNullOrWhiteSpace(node.ComponentId))
+            // Preferred path: exact component identity from the v2 schema. Special types take the
+            // type switch, so their values are set.
+            if (!string.IsNullOrWhiteSpace(node.ComponentId) && !IsSpecialV2Type(node.Type))
             {
                 if (!Guid.TryParse(node.ComponentId, out var componentGuid))
                 {
@@ -1869,6 +1870,7 @@ namespace PilotGH.Core
             if (type == "NumberSlider") return !(obj is GH_NumberSlider);
             if (type == "Panel") return !(obj is GH_Panel);
             if (type == "BooleanToggle") return !(obj is GH_BooleanToggle);
+            if (type == "ValueList") return !(obj is GH_ValueList);
             if (type == "PythonScript" || type == "CSharpScript" || type == "Script")
                 return !ScriptSync.IsScriptComponent(obj);
 

@@ -94,6 +94,33 @@ namespace PilotGH.Tests
         }
 
         [Fact]
+        public void ReappliedSnapshotKeepsSpecialValues()
+        {
+            string ws = TempDir(), file = Path.Combine(ws, "canvas.json");
+            var doc = new GH_Document();
+            var slider = Place<GH_NumberSlider>(doc, "Number Slider", 0, 0);
+            slider.Slider.Maximum = 10m;
+            slider.SetSliderValue(5m);
+            Place<GH_Panel>(doc, "Panel", 0, 200).SetUserText("hello");
+            var list = Place<GH_ValueList>(doc, "Value List", 0, 400);
+            list.ListItems.Add(new GH_ValueListItem("Three", "3"));
+            var serializer = new CanvasSerializer();
+            serializer.SerializeToFile(doc, file, ws);
+
+            var copy = new GH_Document();
+            new CanvasDeserializer().ApplyFromFile(copy, file, ws);
+            var copied = copy.Objects.OfType<GH_NumberSlider>().Single();
+            Assert.Equal((0m, 10m, 5m), (copied.Slider.Minimum, copied.Slider.Maximum, copied.CurrentValue));
+            Assert.Equal("hello", copy.Objects.OfType<GH_Panel>().Single().UserText);
+
+            var deserializer = new CanvasDeserializer();
+            deserializer.LoadMapping(serializer.GetIdMapping());
+            deserializer.ApplyFromFile(doc, file, ws);
+            Assert.Same(list, doc.Objects.OfType<GH_ValueList>().Single());
+            Assert.Equal("Three", list.ListItems[2].Name);
+        }
+
+        [Fact]
         public void SliderRangeOrderAndOutOfRangeValue()
         {
             var doc = new GH_Document();
