@@ -87,7 +87,7 @@ namespace PilotGH.Agent
             // returns at once, so the caller gets neither OnComplete nor OnError for it.
             if (IsRunning) return;
 
-            _cts = new CancellationTokenSource();
+            var cts = _cts = new CancellationTokenSource();
             // The history is copied before the new user message is added. The server therefore
             // receives prior turns in "history" and the current turn only in "message", so the
             // current turn is not sent twice.
@@ -180,6 +180,7 @@ namespace PilotGH.Agent
                         // sent a second time. There is only one retry: a second 401 falls through
                         // to the error path below.
                         body = new StringContent(bodyJson, Encoding.UTF8, "application/json");
+                        response.Dispose();
                         response = await _api.SendStreamingRequest("/api/chat", body, _cts.Token).ConfigureAwait(false);
                     }
                 }
@@ -420,9 +421,13 @@ namespace PilotGH.Agent
             }
             finally
             {
-                // Clearing _cts here makes IsRunning false, so the next SendMessage is accepted.
-                _activeResponse = null;
-                _cts = null;
+                // Clearing _cts here makes IsRunning false, so the next SendMessage is accepted. A
+                // cancelled call that unwinds after a newer one started leaves the newer call's state.
+                if (_cts == cts)
+                {
+                    _activeResponse = null;
+                    _cts = null;
+                }
             }
         }
 

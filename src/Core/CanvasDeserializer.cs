@@ -1919,9 +1919,7 @@ namespace PilotGH.Core
                 case GH_NumberSlider slider:
                     if (node.Range != null && node.Range.Length == 2)
                     {
-                        // Unlike SetSliderRange, the minimum is always set first here.
-                        slider.Slider.Minimum = (decimal)node.Range[0];
-                        slider.Slider.Maximum = (decimal)node.Range[1];
+                        SetSliderRange(slider, node.Range[0], node.Range[1]);
                     }
                     if (node.Value != null)
                         slider.SetSliderValue((decimal)Convert.ToDouble(node.Value));
@@ -2009,9 +2007,9 @@ namespace PilotGH.Core
                     {
                         foreach (var src in param.Sources.ToList())
                         {
-                            // Standalone targets compare only the source parameter's own GUID, so
-                            // wires from a touched component's outputs are not cleared here.
-                            if (touchedGuids.Contains(src.InstanceGuid))
+                            // As above, a component output is traced to its owning component.
+                            var sourceGuid = src.Attributes?.GetTopLevel?.DocObject?.InstanceGuid ?? src.InstanceGuid;
+                            if (touchedGuids.Contains(sourceGuid))
                                 param.RemoveSource(src);
                         }
                     }

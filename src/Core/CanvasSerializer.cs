@@ -831,7 +831,7 @@ namespace PilotGH.Core
                 connections.Add(new CanvasConnection
                 {
                     From = sourceId + "." + source.NickName,
-                    To = paramId + ".output"
+                    To = paramId + ".input"
                 });
             }
         }

@@ -162,10 +162,13 @@ namespace PilotGH.Core
                 // Extract additional using statements — set as UsingCode on ScriptSource
                 if (!string.IsNullOrEmpty(r7Code.UsingCode))
                 {
-                    var filtered = FilterNonStandardUsings(r7Code.UsingCode);
+                    var existingUsings = TryGetProperty<string>(scriptSource, "UsingCode") ?? "";
+                    // Lines already in UsingCode are left out, so writing the same code again appends nothing.
+                    var existingLines = new HashSet<string>(Array.ConvertAll(existingUsings.Split('\n'), l => l.Trim()));
+                    var filtered = FilterNonStandardUsings(string.Join("\n",
+                        Array.FindAll(r7Code.UsingCode.Split('\n'), l => !existingLines.Contains(l.Trim()))));
                     if (!string.IsNullOrEmpty(filtered))
                     {
-                        var existingUsings = TryGetProperty<string>(scriptSource, "UsingCode") ?? "";
                         TrySetProperty(scriptSource, "UsingCode", existingUsings.TrimEnd() + "\n" + filtered);
                         Log($"WriteCode: Appended non-standard usings: {filtered}");
                     }

@@ -258,7 +258,7 @@ namespace PilotGH.Services
         private async Task<HttpResponseMessage> SendWithRetry(HttpMethod method, string path, string jsonBody = null)
         {
             // The request is built again for the retry because an HttpRequestMessage cannot be
-            // sent twice; the first 401 response is not disposed before it is replaced.
+            // sent twice; the first 401 response is disposed before it is replaced.
             var response = await _httpClient.SendAsync(CreateRequest(method, path, jsonBody)).ConfigureAwait(false);
 
             if (response.StatusCode == HttpStatusCode.Unauthorized)
@@ -267,7 +267,10 @@ namespace PilotGH.Services
                 // CreateRequest reads _accessToken again, so the retry carries the token the
                 // refresher just set.
                 if (refreshed)
+                {
+                    response.Dispose();
                     response = await _httpClient.SendAsync(CreateRequest(method, path, jsonBody)).ConfigureAwait(false);
+                }
             }
 
             return response;

@@ -27,9 +27,11 @@ namespace PilotGH.Tests
                 ""add"": { ""type"": ""Additions"", ""position"": [400, 100] },
                 ""div"": { ""type"": ""Maths:Division"", ""position"": [400, 300] },
                 ""ops"": { ""type"": ""Maths:Operators:Addition"", ""position"": [400, 500] },
-                ""py"": { ""type"": ""PythonScript"", ""position"": [800, 100], ""file"": ""scripts/calc.py"" } },
+                ""py"": { ""type"": ""PythonScript"", ""position"": [800, 100], ""file"": ""scripts/calc.py"" },
+                ""out"": { ""type"": ""Panel"", ""position"": [800, 300] } },
               ""connections"": [ { ""from"": ""s.output"", ""to"": ""add.A"" }, { ""from"": ""note.out"", ""to"": ""add.Bee"", ""f"": true },
-                                  { ""from"": ""add.R"", ""to"": ""div.A"" }, { ""from"": ""nowhere.R"", ""to"": ""div.B"" } ],
+                                  { ""from"": ""add.R"", ""to"": ""div.A"" }, { ""from"": ""nowhere.R"", ""to"": ""div.B"" },
+                                  { ""from"": ""add.R"", ""to"": ""out.input"" } ],
               ""groups"": [ { ""name"": ""in"", ""nodes"": [ ""s"", ""t"" ] } ] }");
 
             var deserializer = new CanvasDeserializer();
@@ -53,11 +55,11 @@ namespace PilotGH.Tests
             Assert.Equal("a = x + y", ScriptSync.ReadCode(Obj("py")));
             Assert.Equal(2, doc.Objects.OfType<GH_Group>().Single().ObjectIDs.Count);
 
-            // A patch updates in place and removes only what it lists.
+            // A patch updates in place, removes only what it lists and drops wires it no longer lists.
             var sliderGuid = map["s"];
             deserializer.Apply(doc, new CanvasDocument
             {
-                Nodes = new Dictionary<string, CanvasNode> { ["s"] = new CanvasNode { Type = "NumberSlider", Value = 2.0 } },
+                Nodes = new Dictionary<string, CanvasNode> { ["s"] = new CanvasNode { Type = "NumberSlider", Value = 2.0 }, ["add"] = new CanvasNode { Type = "Addition" } },
                 Remove = new List<string> { "div" }
             });
             Assert.Equal(2m, doc.Objects.OfType<GH_NumberSlider>().Single(o => o.InstanceGuid == sliderGuid).CurrentValue);

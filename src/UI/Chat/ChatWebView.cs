@@ -220,21 +220,21 @@ namespace PilotGH.UI.Chat
                 Color linkColor = _isDarkTheme
                     ? Color.FromArgb(150, 150, 150)
                     : Color.FromArgb(120, 120, 120);
+                var linkFont = new Font("Segoe UI", 8.5f);
+                var hoverFont = new Font("Segoe UI", 8.5f, FontStyle.Underline);
                 var closeLink = new Label
                 {
                     Text = "← Back to chat",
                     Dock = DockStyle.Fill,
-                    Font = new Font("Segoe UI", 8.5f),
+                    Font = linkFont,
                     ForeColor = linkColor,
                     BackColor = overlayBg,
                     Cursor = Cursors.Hand,
                     TextAlign = ContentAlignment.MiddleCenter,
                 };
                 closeLink.Click += (s, ev) => HideCheckoutOverlay();
-                closeLink.MouseEnter += (s, ev) =>
-                    closeLink.Font = new Font("Segoe UI", 8.5f, FontStyle.Underline);
-                closeLink.MouseLeave += (s, ev) =>
-                    closeLink.Font = new Font("Segoe UI", 8.5f);
+                closeLink.MouseEnter += (s, ev) => closeLink.Font = hoverFont;
+                closeLink.MouseLeave += (s, ev) => closeLink.Font = linkFont;
 
                 // Bottom footer panel for close link
                 var closePanel = new Panel
@@ -778,9 +778,9 @@ namespace PilotGH.UI.Chat
                     Verb = "runas"  // Request admin elevation
                 });
 
-                // Waits up to 120000ms. If the installer is still running at the timeout, reading
-                // ExitCode throws, and the catch logs that too.
-                proc?.WaitForExit(120000);  // 2 minute timeout
+                // Waits up to 120000ms off the UI thread. If the installer is still running at the
+                // timeout, reading ExitCode throws, and the catch logs that too.
+                await Task.Run(() => proc?.WaitForExit(120000));  // 2 minute timeout
                 Log($"WebView2 installer exited: {proc?.ExitCode}");
             }
             catch (Exception ex)
