@@ -305,14 +305,14 @@ namespace PilotGH
       {
         // No other document — clear
         _activeDoc = null;
-        UpdateStatus($"Idle");
+        UpdateStatus("Idle");
       }
     }
 
     static void SetActiveDocument(GH_Document doc)
     {
       _activeDoc = doc;
-      UpdateStatus($"Ready");
+      UpdateStatus("Ready");
       // A document without a saved file passes a null path to the launcher.
       ChatPanelLauncher.OnDocumentChanged(doc?.FilePath);
     }

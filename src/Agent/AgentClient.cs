@@ -573,7 +573,7 @@ namespace PilotGH.Agent
             if (Application.MessageLoop)
                 PullContext();
             else
-                RhinoApp.InvokeOnUiThread((Delegate)(Action)PullContext);
+                RhinoApp.InvokeOnUiThread((Action)PullContext);
             return tcs.Task;
         }
 
@@ -658,7 +658,7 @@ namespace PilotGH.Agent
             if (Application.MessageLoop)
                 ApplyOps();
             else
-                RhinoApp.InvokeOnUiThread((Delegate)(Action)ApplyOps);
+                RhinoApp.InvokeOnUiThread((Action)ApplyOps);
             return tcs.Task;
         }
 
@@ -672,7 +672,7 @@ namespace PilotGH.Agent
 
             try
             {
-                var json = Newtonsoft.Json.Linq.JObject.Parse(body);
+                var json = JObject.Parse(body);
                 var code = json["code"]?.Value<string>() ?? "";
 
                 if (code == "RATE_LIMIT_EXCEEDED")

@@ -1028,10 +1028,7 @@ namespace PilotGH.Core
             foreach (var removeConnection in edit.RemoveConnections)
                 expected.Remove(WireKey(removeConnection));
             foreach (var removeNode in edit.RemoveNodes)
-            {
-                string id = removeNode;
-                expected.RemoveWhere(key => WireTouchesNode(key, id));
-            }
+                expected.RemoveWhere(key => WireTouchesNode(key, removeNode));
             foreach (var addConnection in edit.AddConnections)
                 expected.Add(WireKey(addConnection));
 
@@ -2133,7 +2130,7 @@ namespace PilotGH.Core
                 NormalizeId(kvp.Key) == requestedNorm ||
                 NormalizeId(kvp.Value.NickName) == requestedNorm ||
                 NormalizeId(kvp.Value.Name) == requestedNorm
-            ).Select(kvp => kvp).ToList();
+            ).ToList();
 
             if (exactNorm.Count == 1)
             {
@@ -2155,7 +2152,7 @@ namespace PilotGH.Core
                 if (!string.IsNullOrEmpty(requestedNorm) && !string.IsNullOrEmpty(nodeNorm) && requestedNorm.Contains(nodeNorm)) return true;
                 if (!string.IsNullOrEmpty(requestedNorm) && !string.IsNullOrEmpty(nick) && requestedNorm.Contains(nick)) return true;
                 return !string.IsNullOrEmpty(requestedNorm) && !string.IsNullOrEmpty(name) && requestedNorm.Contains(name);
-            }).Select(kvp => kvp).ToList();
+            }).ToList();
 
             if (loose.Count == 1)
             {
@@ -2210,7 +2207,7 @@ namespace PilotGH.Core
         /// <summary>
         /// Fuzzy-match a parameter by name. Tries progressively looser criteria.
         /// </summary>
-        private IGH_Param FuzzyMatchParam(System.Collections.Generic.IList<IGH_Param> paramList, string name)
+        private IGH_Param FuzzyMatchParam(IList<IGH_Param> paramList, string name)
         {
             // Returns the first match at the earliest level that matches, so list order decides
             // among several matches at one level.
@@ -2923,7 +2920,7 @@ namespace PilotGH.Core
                     // Nodes keep their sorted order and are stacked at least 35 below the previous
                     // bottom.
                     float targetY = Math.Max(currentY, idealY[node.InstanceGuid]);
-                    node.Attributes.Pivot = new System.Drawing.PointF(node.Attributes.Pivot.X, targetY);
+                    node.Attributes.Pivot = new PointF(node.Attributes.Pivot.X, targetY);
                     node.Attributes.ExpireLayout();
                     node.Attributes.PerformLayout();
                     currentY = node.Attributes.Bounds.Bottom + 35;
@@ -2965,7 +2962,7 @@ namespace PilotGH.Core
                 }
                 if (Math.Abs(pushDown) > 0.5f)
                 {
-                    obj.Attributes.Pivot = new System.Drawing.PointF(
+                    obj.Attributes.Pivot = new PointF(
                         obj.Attributes.Pivot.X, obj.Attributes.Pivot.Y + pushDown);
                     obj.Attributes.ExpireLayout();
                     obj.Attributes.PerformLayout();
@@ -3048,7 +3045,7 @@ namespace PilotGH.Core
                 if (connectedCount > 0)
                 {
                     float targetY = sumY / connectedCount;
-                    obj.Attributes.Pivot = new System.Drawing.PointF(
+                    obj.Attributes.Pivot = new PointF(
                         obj.Attributes.Pivot.X, targetY);
                     obj.Attributes.ExpireLayout();
                     obj.Attributes.PerformLayout();
@@ -3089,8 +3086,7 @@ namespace PilotGH.Core
                         if (!padded.IntersectsWith(existing)) continue;
 
                         // Push down below this existing bounds
-                        float pushDown = (existing.Bottom + padding) - bounds.Y;
-                        totalPushDown = pushDown;
+                        totalPushDown = existing.Bottom + padding - bounds.Y;
                         foundOverlap = true;
                         break;
                     }
@@ -3101,7 +3097,7 @@ namespace PilotGH.Core
                 // Apply push-down only
                 if (Math.Abs(totalPushDown) > 0.5f)
                 {
-                    obj.Attributes.Pivot = new System.Drawing.PointF(
+                    obj.Attributes.Pivot = new PointF(
                         obj.Attributes.Pivot.X,
                         obj.Attributes.Pivot.Y + totalPushDown);
                     obj.Attributes.ExpireLayout();
@@ -3336,7 +3332,7 @@ namespace PilotGH.Core
                 ghGroup.NickName = grp.Name ?? "Group";
 
                 if (grp.Color != null && grp.Color.Length == 3)
-                    ghGroup.Colour = System.Drawing.Color.FromArgb(150, grp.Color[0], grp.Color[1], grp.Color[2]);
+                    ghGroup.Colour = Color.FromArgb(150, grp.Color[0], grp.Color[1], grp.Color[2]);
 
                 // Unknown node IDs are skipped silently, so a group can end up empty.
                 foreach (var nodeId in grp.Nodes)

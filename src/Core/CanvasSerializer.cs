@@ -224,11 +224,10 @@ namespace PilotGH.Core
             }
 
             // ── Phase 4: serialize groups ───────────────────────────────
-            var comGroups = new List<object>();
+            var compactGroups = new List<object>();
             var docGroups = doc.Objects.OfType<GH_Group>().ToList();
             if (docGroups.Count > 0)
             {
-                comGroups = new List<object>();
                 foreach (var group in docGroups)
                 {
                     var groupNodes = new List<string>();
@@ -240,7 +239,7 @@ namespace PilotGH.Core
                     }
                     if (groupNodes.Count > 0)
                     {
-                        comGroups.Add(new
+                        compactGroups.Add(new
                         {
                             name = group.NickName ?? "Group",
                             nodes = groupNodes
@@ -259,8 +258,8 @@ namespace PilotGH.Core
                 ["occupancy"] = BuildOccupancySummary(doc)
             };
 
-            if (comGroups.Count > 0)
-                summary["groups"] = comGroups;
+            if (compactGroups.Count > 0)
+                summary["groups"] = compactGroups;
 
             // Add clusters when viewport is active and nodes exceed threshold
             if (useClusters)

@@ -137,7 +137,7 @@ namespace PilotGH.Core
                 ExpireComponent(obj);
                 return true;
             }
-            Log($"WriteCode: Strategy 1 (IScriptComponent.Text) — not available");
+            Log("WriteCode: Strategy 1 (IScriptComponent.Text) — not available");
 
             // Strategy 2: direct Script property (GHPython legacy, Python)
             if (TrySetProperty(obj, "Script", code))
@@ -146,7 +146,7 @@ namespace PilotGH.Core
                 ExpireComponent(obj);
                 return true;
             }
-            Log($"WriteCode: Strategy 2 (Script property) — not available");
+            Log("WriteCode: Strategy 2 (Script property) — not available");
 
             // Strategy 3: ScriptSource.ScriptCode (GHPython 1.0, RhinoCode/CS Script R8)
             var scriptSource = TryGetProperty<object>(obj, "ScriptSource");
@@ -920,7 +920,7 @@ namespace PilotGH.Core
         /// extracts using statements and dedents method body so R7's SpliceMethods
         /// can correctly re-indent them.
         /// </summary>
-        static ScriptSync.R7CodeParts TransformCodeForR7(string code)
+        static R7CodeParts TransformCodeForR7(string code)
         {
             // Empty or null input yields an empty ScriptCode and null usings and additional code,
             // so callers can dereference ScriptCode safely.

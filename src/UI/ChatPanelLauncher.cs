@@ -672,10 +672,10 @@ namespace PilotGH.UI
                 ["endsAt"] = _endsAt,
                 ["requestsToday"] = _usagePercent,
                 ["requestLimit"] = 100,
-                ["version"] = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.1.0",
+                ["version"] = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.1.0",
                 ["model"] = "Gemini 3.6 Flash + smart routing"
             };
-            string json = Newtonsoft.Json.JsonConvert.SerializeObject(settings);
+            string json = JsonConvert.SerializeObject(settings);
             _chatPanel.UpdateSettings(json);
         }
 
@@ -971,8 +971,8 @@ namespace PilotGH.UI
 
         private static string GetPluginVersion()
         {
-            var informationalVersion = System.Reflection.Assembly.GetExecutingAssembly()
-                .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            var informationalVersion = Assembly.GetExecutingAssembly()
+                .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion;
 
             // The informational version is preferred over the numeric assembly version when
@@ -980,7 +980,7 @@ namespace PilotGH.UI
             if (informationalVersion != null)
                 return informationalVersion;
 
-            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
+            return Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0";
         }
 
         private static void Log(string msg)

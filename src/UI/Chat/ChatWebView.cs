@@ -1077,10 +1077,9 @@ namespace PilotGH.UI.Chat
 
             try
             {
-                string script;
                 var serializedArgs = string.Join(",", args.Select(a =>
                     JsonConvert.SerializeObject(a)));
-                script = $"if(window.{functionName})window.{functionName}({serializedArgs})";
+                string script = $"if(window.{functionName})window.{functionName}({serializedArgs})";
 
                 // ExecuteJs may be called from JS message handlers or C# callbacks
                 // which run on the thread-pool. WebView2's CoreWebView2.ExecuteScriptAsync
