@@ -2718,14 +2718,14 @@ namespace PilotGH.Core
 
                 existing.Sort((a, b) => a.x.CompareTo(b.x));
                 int curCol = 0;
-                float curColV = existing[0].x;
+                float curColX = existing[0].x;
                 var curGroup = new List<(float x, float y, RectangleF bounds, bool isSlider)> { existing[0] };
 
                 for (int i = 1; i <= existing.Count; i++)
                 {
                     // Nodes join a column while within 120 units of that column's first x, so
                     // columns are found by chaining sorted x values.
-                    bool newCol = i == existing.Count || existing[i].x - curColV > 120f;
+                    bool newCol = i == existing.Count || existing[i].x - curColX > 120f;
                     if (newCol)
                     {
                         float x = curGroup.Min(n => n.x);
@@ -2742,7 +2742,7 @@ namespace PilotGH.Core
                         if (i < existing.Count)
                         {
                             curCol++;
-                            curColV = existing[i].x;
+                            curColX = existing[i].x;
                             curGroup = new List<(float x, float y, RectangleF bounds, bool isSlider)> { existing[i] };
                         }
                     }
@@ -2768,9 +2768,9 @@ namespace PilotGH.Core
                 int lastRow = _colLastRow.ContainsKey(column) ? _colLastRow[column] : -1;
                 // Skipping a row adds 50 units; for example, after row 1, row 3 lands 35 plus 50
                 // below the previous bottom.
-                bool dist = lastRow >= 0 && row - lastRow > 1;
+                bool skippedRow = lastRow >= 0 && row - lastRow > 1;
                 float x = _colX[column];
-                float y = _colNextY[column] + (dist ? SkipGap : 0f);
+                float y = _colNextY[column] + (skippedRow ? SkipGap : 0f);
 
                 // Set position and compute final bounds (account for editor extras like slider width)
                 if (obj.Attributes == null) obj.CreateAttributes();

@@ -16,7 +16,7 @@ namespace PilotGH.Core
         private readonly Dictionary<Guid, string> _guidToId = new Dictionary<Guid, string>();
         private string _workspacePath; // when set, script code is extracted to scripts/ folder
 
-        // ── Spatial negotiation (DPN: column/row/viewport) ────────────────
+        // ── Spatial negotiation (column/row/viewport) ─────────────────────
         // Column/row map injected before SerializeCompact so SerializeNodeCompact can emit them.
         private Dictionary<Guid, (int col, int row)> _colRowMap;
         // Threshold: only activate cluster mode when viewport filtering trims a canvas
@@ -892,11 +892,11 @@ namespace PilotGH.Core
                     d["ports"] = "I0:input:Text:item→O0:output:Text:item";
                     if (fullDetail) {
                         EmitPosition(d, obj);
-                        var pt = panel.UserText;
+                        var text = panel.UserText;
                         // Panel text over 200 characters is cut to 200 and "..." is appended, so
                         // compact values are not full text.
-                        if (pt != null && pt.Length > 200) pt = pt.Substring(0, 200) + "...";
-                        d["value"] = pt;
+                        if (text != null && text.Length > 200) text = text.Substring(0, 200) + "...";
+                        d["value"] = text;
                     }
                     break;
 
@@ -999,7 +999,7 @@ namespace PilotGH.Core
             // b: bounding box [x, y, width, height] for spatial reasoning
             d["b"] = new[] { (int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height };
 
-            // c/r: column and row assignment (DPN: spatial negotiation)
+            // c/r: column and row assignment (spatial negotiation)
             if (_colRowMap != null && _colRowMap.TryGetValue(obj.InstanceGuid, out var cr))
             {
                 d["c"] = cr.col;

@@ -137,9 +137,9 @@ namespace PilotGH.Core
                             // A name shared by several components gets the category prefix, e.g.
                             // "Curve:Line" alongside "Params:Line", so the two entries stay
                             // distinct.
-                            string dn = nameCounts.TryGetValue(c.Name, out int cnt) && cnt > 1
+                            string displayName = nameCounts.TryGetValue(c.Name, out int cnt) && cnt > 1
                                 ? category.Key + ":" + c.Name : c.Name;
-                            items.Add(FormatComponent(c, dn));
+                            items.Add(FormatComponent(c, displayName));
                         }
                         sb.AppendLine(string.Join(", ", items));
                     }
@@ -186,9 +186,9 @@ namespace PilotGH.Core
                         foreach (var c in subcat.Value.OrderBy(c => c.Name))
                         {
                             count++;
-                            string dn = nameCounts.TryGetValue(c.Name, out int cnt) && cnt > 1
+                            string displayName = nameCounts.TryGetValue(c.Name, out int cnt) && cnt > 1
                                 ? category.Key + ":" + c.Name : c.Name;
-                            items.Add($"{dn}#{c.ComponentGuid:D}");
+                            items.Add($"{displayName}#{c.ComponentGuid:D}");
                         }
                         sb.AppendLine(string.Join(", ", items));
                     }

@@ -15,7 +15,7 @@ namespace PilotGH.Core
     public class RuntimeErrorCollector
     {
         private readonly string _errorsJsonPath;
-        private string _lastHash;
+        private string _lastJson;
         private string _cmdId;
         private List<string> _deserializationErrors = new List<string>();
 
@@ -153,7 +153,7 @@ namespace PilotGH.Core
                 // string is used below.
                 idMapping?.TryGetValue(obj.InstanceGuid, out errorId);
 
-                var comp2 = new Dictionary<string, object>
+                var entry = new Dictionary<string, object>
                 {
                     ["id"] = errorId ?? obj.InstanceGuid.ToString(),
                     ["type"] = obj.Name,
@@ -164,7 +164,7 @@ namespace PilotGH.Core
                 var comp = obj as IGH_Component;
                 if (comp != null)
                 {
-                    comp2["inputs"] = comp.Params.Input.Select(p =>
+                    entry["inputs"] = comp.Params.Input.Select(p =>
                     {
                         var pInfo = new Dictionary<string, object>
                         {
@@ -179,7 +179,7 @@ namespace PilotGH.Core
                     }).ToList();
                 }
 
-                components.Add(comp2);
+                components.Add(entry);
             }
 
             // Returns null rather than an empty summary when nothing was found, unlike the
@@ -247,8 +247,8 @@ namespace PilotGH.Core
             });
 
             // Skip write if content unchanged
-            if (json == _lastHash) return;
-            _lastHash = json;
+            if (json == _lastJson) return;
+            _lastJson = json;
 
             File.WriteAllText(_errorsJsonPath, json, Encoding.UTF8);
         }

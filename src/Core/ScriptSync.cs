@@ -1023,17 +1023,17 @@ namespace PilotGH.Core
                 // Extract everything outside RunScript (class body, before + after)
                 var beforeRunScript = classBody.Substring(0, runScriptStart).Trim('\r', '\n');
                 var afterRunScript = classBody.Substring(rsEnd + 1).Trim('\r', '\n');
-                var additionalSb = afterRunScript;
+                var additionalCode = afterRunScript;
                 if (!string.IsNullOrWhiteSpace(beforeRunScript))
-                    additionalSb = beforeRunScript + "\n\n" + additionalSb;
-                additionalSb = additionalSb.Trim('\r', '\n');
+                    additionalCode = beforeRunScript + "\n\n" + additionalCode;
+                additionalCode = additionalCode.Trim('\r', '\n');
 
-                Log($"TransformCodeForR7: usings={usingSb.Length} body={rsBody.Length} additional={additionalSb.Length}");
+                Log($"TransformCodeForR7: usings={usingSb.Length} body={rsBody.Length} additional={additionalCode.Length}");
                 return new R7CodeParts
                 {
                     UsingCode = usingSb.ToString().TrimEnd(),
                     ScriptCode = rsBody,
-                    AdditionalCode = string.IsNullOrWhiteSpace(additionalSb) ? null : additionalSb
+                    AdditionalCode = string.IsNullOrWhiteSpace(additionalCode) ? null : additionalCode
                 };
             }
             catch (Exception ex)

@@ -81,7 +81,7 @@ namespace PilotGH.Services
         /// <summary>
         /// Get user status (plan, usage percentage, reset time).
         /// </summary>
-        public async Task<(string Plan, int UsagePercent, int resetsIn, string Status, string EndsAt)?> GetUserStatusAsync()
+        public async Task<(string Plan, int UsagePercent, int ResetsIn, string Status, string EndsAt)?> GetUserStatusAsync()
         {
             try
             {

@@ -419,8 +419,8 @@ namespace PilotGH.UI.Chat
             // Inject JS to hide the page's own close buttons
             try
             {
-                var jsBridge = _checkoutWebView.CoreWebView2;
-                if (jsBridge != null)
+                var checkoutCore = _checkoutWebView.CoreWebView2;
+                if (checkoutCore != null)
                 {
                     // Hides the page's own close controls so "Back to chat" is the only way out. A
                     // rule and a size/position check catch small icon buttons within 80px of the
@@ -443,7 +443,7 @@ namespace PilotGH.UI.Chat
                         new MutationObserver(function(){hideCloseButtons()}).observe(document.body,{childList:true,subtree:true});
                     })()";
                     // Not awaited. Script errors inside the page are not reported back here.
-                    jsBridge.ExecuteScriptAsync(inject);
+                    checkoutCore.ExecuteScriptAsync(inject);
                     Log("Checkout: injected CSS/JS overrides");
                 }
             }
