@@ -167,7 +167,7 @@ namespace PilotGH.Agent
                 var body = new StringContent(bodyJson, Encoding.UTF8, "application/json");
 
                 // Use raw HttpResponseMessage for SSE streaming
-                var response = await _api.SendStreamingRequest("/api/chat", body, _cts.Token).ConfigureAwait(false);
+                var response = await _api.SendStreamingRequest("/api/chat", body, cts.Token).ConfigureAwait(false);
 
                 // Refresh token if 401 and retry once
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && _api.TokenRefresher != null)
@@ -181,7 +181,7 @@ namespace PilotGH.Agent
                         // to the error path below.
                         body = new StringContent(bodyJson, Encoding.UTF8, "application/json");
                         response.Dispose();
-                        response = await _api.SendStreamingRequest("/api/chat", body, _cts.Token).ConfigureAwait(false);
+                        response = await _api.SendStreamingRequest("/api/chat", body, cts.Token).ConfigureAwait(false);
                     }
                 }
                 // This is assigned after the retry, so Cancel() disposes the response that is
@@ -203,7 +203,7 @@ namespace PilotGH.Agent
                 using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (var reader = new StreamReader(stream))
                 {
-                    while (!reader.EndOfStream && !_cts.IsCancellationRequested)
+                    while (!reader.EndOfStream && !cts.IsCancellationRequested)
                     {
                         var line = await reader.ReadLineAsync().ConfigureAwait(false);
                         // Blank lines separate SSE events, and lines starting with ":" are SSE
@@ -306,7 +306,7 @@ namespace PilotGH.Agent
 
                 // A cancel during the read loop ends here, so the catch below reports OnComplete
                 // rather than an error.
-                if (_cts.IsCancellationRequested)
+                if (cts.IsCancellationRequested)
                     throw new TaskCanceledException();
 
                 // Phase 3: Apply canvas operations if server returned any
@@ -403,7 +403,7 @@ namespace PilotGH.Agent
                 // Cancel() disposed the response mid-read — that is a quiet shutdown, not an error.
                 OnComplete?.Invoke();
             }
-            catch (IOException) when (_cts == null || _cts.IsCancellationRequested)
+            catch (IOException) when (cts.IsCancellationRequested)
             {
                 OnComplete?.Invoke();
             }
@@ -411,7 +411,7 @@ namespace PilotGH.Agent
             {
                 // Other exceptions raised while cancelling, such as failures from the disposed
                 // response, also end quietly.
-                if (_cts != null && _cts.IsCancellationRequested)
+                if (cts.IsCancellationRequested)
                     OnComplete?.Invoke();
                 else
                 {
