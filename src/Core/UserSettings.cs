@@ -42,7 +42,7 @@ namespace PilotGH.Core
 
                 // Every public property is written, so renaming one orphans its stored value and
                 // it reverts to its default on the next load.
-                var json = JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
+                var json = JsonConvert.SerializeObject(this, Formatting.Indented);
                 File.WriteAllText(SettingsPath, json);
             }
             catch (Exception ex) { PilotLog.Write("Settings", "Save error: " + ex.Message); }

@@ -15,7 +15,7 @@ namespace PilotGH.Core
     /// </summary>
     class ViewportAnimator
     {
-        System.Windows.Forms.Timer _timer;
+        Timer _timer;
         float _startX, _startY, _startZoom;
         float _targetX, _targetY, _targetZoom;
         int _frame;
@@ -70,7 +70,7 @@ namespace PilotGH.Core
                 // the pan restarts towards the new target instead of queuing.
                 if (_timer == null)
                 {
-                    _timer = new System.Windows.Forms.Timer { Interval = 16 };
+                    _timer = new Timer { Interval = 16 };
                     _timer.Tick += OnTick;
                     _timer.Start();
                 }
@@ -144,7 +144,7 @@ namespace PilotGH.Core
                     _timer.Dispose();
                 }
 
-                _timer = new System.Windows.Forms.Timer { Interval = 16 };
+                _timer = new Timer { Interval = 16 };
                 _timer.Tick += OnTick;
                 _timer.Start();
             }
