@@ -101,10 +101,22 @@ namespace PilotGH.Tests
         /// <summary>Sends a chat message from the page and waits for the reply to finish.</summary>
         public int Send(string message, int seconds = 20)
         {
+            WaitForAgent(seconds);
             int from = ScriptCount();
             Type(new JObject { ["type"] = "send_message", ["content"] = message }.ToString(Newtonsoft.Json.Formatting.None));
             WaitForScript(from, "finishMessage", null, seconds);
+            WaitForAgent(seconds);
             return from;
+        }
+
+        /// <summary>
+        /// Waits until the agent's last call has returned: the page hears finishMessage a little
+        /// before that, and a message sent in between is ignored.
+        /// </summary>
+        static void WaitForAgent(int seconds)
+        {
+            var agent = typeof(PilotGH.UI.ChatPanelLauncher).GetField("_agent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            WaitFor(() => (agent.GetValue(null) as PilotGH.Agent.AgentClient)?.IsRunning != true, seconds);
         }
 
         /// <summary>Opens a new document with this file path and waits until the plug-in follows it.</summary>
